@@ -755,9 +755,10 @@ namespace GarnoNia.Nirvana
             if (exception == null)
                 throw new ArgumentNullException("exception");
 
-            // Exception's non-public PrepForRemoting is called so the original stack trace is kept
-            // when the exception is thrown again.
-            prepForRemoting.Invoke(exception, new object[0]);
+            // Exception's non-public PrepForRemoting is called, where the runtime has it, so the
+            // original stack trace is kept when the exception is thrown again.
+            if (prepForRemoting != null)
+                prepForRemoting.Invoke(exception, new object[0]);
 
             return exception;
         }

@@ -151,6 +151,15 @@ namespace GarnoNia.Nirvana.Tests
         }
 
         [Fact]
+        public void FailingSourceRethrowsTheExceptionItFailedWith()
+        {
+            IObserver<IMessage> source = null;
+            admin.RegisterObservable(Source(o => source = o), admin.Root);
+            var error = new TimeoutException("boom");
+            Assert.Same(error, Assert.Throws<TimeoutException>(() => source.OnError(error)));
+        }
+
+        [Fact]
         public void LateValuesAreDisposedAtOnceAndSingleAssignmentRefusesASecond()
         {
             var disposed = 0;
