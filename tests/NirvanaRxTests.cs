@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using Xunit;
 
 namespace GarnoNia.Nirvana.Tests
@@ -47,6 +48,8 @@ namespace GarnoNia.Nirvana.Tests
             subscription.Dispose();
             server.Publish("topic", new Message("c"));
             Assert.Equal(new[] { "a", "b" }, seen);
+            // Ending the subscription detached its handler: the consumer is left with none.
+            Assert.Null(consumer.GetType().GetField("MessageReceived", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(consumer));
         }
 
         [Fact]
