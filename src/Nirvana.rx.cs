@@ -124,7 +124,8 @@ namespace GarnoNia.Nirvana
             if (session == null)
                 throw new ArgumentNullException("session");
             
-            if (string.IsNullOrWhiteSpace(groupName))
+            // An empty name stands for the root group; a missing or blank one is refused.
+            if (string.IsNullOrWhiteSpace(groupName) && groupName != "")
                 throw new ArgumentNullException("groupName");
 
             if (!session.EnableAdmin)
