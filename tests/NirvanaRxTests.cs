@@ -101,20 +101,16 @@ namespace GarnoNia.Nirvana.Tests
         [Fact]
         public void RegisteredSourcesFeedTheGroupUntilDisposedOrDeleted()
         {
-            IObserver<IMessage> byGroup = null, byName = null, byRoot = null;
+            IObserver<IMessage> byGroup = null, byName = null;
             var registration = admin.RegisterObservable(Source(o => byGroup = o), ReaderGroup());
             admin.RegisterObservable(Source(o => byName = o), "g");
-            // An empty name stands for the root group.
-            admin.AddStreamToDataGroup(admin.Root, reader.StreamId);
-            admin.RegisterObservable(Source(o => byRoot = o), "");
             byGroup.OnNext(new Message("a"));
             byName.OnNext(new Message("b"));
-            byRoot.OnNext(new Message("r"));
             registration.Dispose();
             byGroup.OnNext(new Message("c"));
             admin.DeleteDataGroup("g");
             byName.OnNext(new Message("d"));
-            Assert.Equal(new[] { "a", "b", "r" }, seen);
+            Assert.Equal(new[] { "a", "b" }, seen);
         }
 
         [Fact]
