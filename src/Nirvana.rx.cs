@@ -244,14 +244,14 @@ namespace GarnoNia.Nirvana
         /// </summary>
         class AutoDetachObserver : AbstractObserver<T>
         {
-            private readonly MutableDisposable m;
+            private readonly MutableDisposable subscription;
             private readonly IObserver<T> observer;
 
             public AutoDetachObserver(IObserver<T> observer)
             {
                 // Single assignment: the subscribe result is assigned once, and a second
                 // assignment throws.
-                m = new MutableDisposable(AssignmentBehavior.SingleAssignment);
+                subscription = new MutableDisposable(AssignmentBehavior.SingleAssignment);
                 this.observer = observer;
             }
 
@@ -261,7 +261,7 @@ namespace GarnoNia.Nirvana
                 // handle released. With the bridges in this file, that release detaches the event
                 // handler.
                 observer.OnCompleted();
-                m.Dispose();
+                subscription.Dispose();
             }
 
             public override void Dispose()
@@ -269,13 +269,13 @@ namespace GarnoNia.Nirvana
                 // The observer is stopped first, so events that arrive while detaching are
                 // dropped.
                 base.Dispose();
-                m.Dispose();
+                subscription.Dispose();
             }
 
             protected override void Error(Exception exception)
             {
                 observer.OnError(exception);
-                m.Dispose();
+                subscription.Dispose();
             }
 
             protected override void Next(T value)
@@ -285,8 +285,8 @@ namespace GarnoNia.Nirvana
 
             public IDisposable Disposable
             {
-                get { return m.Disposable; }
-                set { m.Disposable = value; }
+                get { return subscription.Disposable; }
+                set { subscription.Disposable = value; }
             }
         }
     }
